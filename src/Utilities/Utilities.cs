@@ -1,0 +1,16 @@
+/*
+ * Runs a command line through cmd /c and returns without waiting for it to finish.
+ */
+using System.Diagnostics;
+
+
+namespace Aggregator.Agent.Core.Utilities
+{
+    public class Utilities
+    {
+        public static void ExecuteCommand(string command)
+        {
+            System.Diagnostics.Process.Start(new ProcessStartInfo("cmd", $"/c {command}"));
+        }
+    }
+}
