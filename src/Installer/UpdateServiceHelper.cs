@@ -135,7 +135,7 @@ namespace Aggregator.Agent.Core.Installer {
 				BackupDirectory = tempDir
 			} );
 
-			if ( !updater.Update( force: true ) ) {
+			if ( !updater.Update( cleanupDest: true ) ) {
 				updater.Restore();
 			}
 

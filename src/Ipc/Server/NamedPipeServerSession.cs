@@ -1,4 +1,5 @@
 using System.Linq;
+using Aggregator.Agent.Core.ComponentModel;
 
 namespace Aggregator.Agent.Core.Ipc.Server {
 	/// <summary>
