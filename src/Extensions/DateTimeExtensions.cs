@@ -4,7 +4,7 @@ namespace Aggregator.Agent.Core.Extensions
 {
     public static class DateTimeExtensions
     {
-        const String detailedTimeFormat = "hh:mm:ss.ffffff";
+        const String detailedTimeFormat = "HH:mm:ss.ffffff";
 
         public static String Detailed(this DateTime dt)
         {

@@ -31,7 +31,7 @@ namespace Aggregator.Agent.Core.Installer
             string saveFile = null;
             try
             {
-                saveFile = GetBackupFile(installPath, manifestFile, false);
+                saveFile = GetBackupFile(installPath, Path.GetFileName(manifestFile), false);
                 File.Delete(saveFile);
                 log.Log("ManifestHelper removed backup file {0}", saveFile);
                 return true;
