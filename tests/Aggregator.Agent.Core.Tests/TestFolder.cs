@@ -16,6 +16,15 @@ namespace Aggregator.Agent.Core.Tests
 
         public string Path { get; }
 
+        /// <summary>
+        /// A path under the repository root (the test assembly runs from tests/NAME/bin/CONFIG/TFM).
+        /// </summary>
+        public static string Repo(string relative)
+        {
+            var bin = System.IO.Path.GetDirectoryName(typeof(TestFolder).Assembly.Location);
+            return System.IO.Path.GetFullPath(System.IO.Path.Combine(bin, "../../../../..", relative));
+        }
+
         public string Write(string relative, string text)
         {
             var file = System.IO.Path.Combine(Path, relative);
