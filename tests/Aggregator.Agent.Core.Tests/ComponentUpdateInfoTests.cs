@@ -8,13 +8,13 @@ namespace Aggregator.Agent.Core.Tests
 {
     public class ComponentUpdateInfoTests
     {
-        private static ComponentUpdateInfo InfoFor(long size, string hash)
+        internal static ComponentUpdateInfo InfoFor(long size, string hash, string url = "file:///tmp/agent.zip")
         {
             return new ComponentUpdateInfo
             {
                 Name = "agent",
                 ComponentVersion = "1.2.3.4",
-                MetadataJson = $"{{\"url\":\"file:///tmp/agent.zip\",\"hash\":\"{hash}\",\"raw_size\":{size},\"hash_algorithm\":\"SHA256\"}}"
+                MetadataJson = $"{{\"url\":\"{url}\",\"hash\":\"{hash}\",\"raw_size\":{size},\"hash_algorithm\":\"SHA256\"}}"
             };
         }
 

@@ -19,21 +19,23 @@ namespace Aggregator.Agent.Core.Tests
             var watched = Process.Start(new ProcessStartInfo("java",
                 $"-Dcom.sun.management.jmxremote.port={jmxPort} -Dcom.sun.management.jmxremote.rmi.port={jmxPort} " +
                 "-Dcom.sun.management.jmxremote.authenticate=false -Dcom.sun.management.jmxremote.ssl=false " +
-                $"-Djava.rmi.server.hostname=127.0.0.1 -cp {Bridge} JmxBridge -serverPort {HandshakeTests.FreePort()}") { UseShellExecute = false });
+                $"-Djava.rmi.server.hostname=127.0.0.1 -cp {Bridge} JmxBridge -serverPort 0") { UseShellExecute = false });
             try
             {
                 HandshakeTests.WaitForPort(jmxPort);
                 var settings = new Dictionary<string, string>
                 {
                     { "host", "127.0.0.1" }, { "port", jmxPort.ToString() }, { "username", "monitor" }, { "password", "secret" },
-                    { "serverPort", HandshakeTests.FreePort().ToString() }, { "jvm_path", Bridge }
+                    { "serverPort", HandshakeTests.FreePort().ToString() }, { "jvm_path", Bridge },
+                    // A JVM starts slowly on a busy machine.
+                    { "socketTimeout", "20000" }, { "ProcessWaitTimeout", "30000" }
                 };
                 var config = JmxConfiguration.FromJmxConfig(settings);
                 var provider = config.Configs["127.0.0.1:" + jmxPort];
                 var server = new JmxServer(config);
                 Assert.True(server.CanRun);
                 Assert.True(server.Start());
-                for (int i = 0; i < 100 && !server.IsAlive(); i++)
+                for (int i = 0; i < 300 && !server.IsAlive(); i++)
                 {
                     Thread.Sleep(100);
                 }

@@ -57,12 +57,7 @@ namespace Aggregator.Agent.Core.Tests
 
         private static ComponentUpdateInfo UpdateFor(FileInfo file, long size)
         {
-            return new ComponentUpdateInfo
-            {
-                Name = "agent",
-                ComponentVersion = "2.0.0.0",
-                MetadataJson = $"{{\"url\":\"{new Uri(file.FullName)}\",\"hash\":\"{file.Hash()}\",\"raw_size\":{size},\"hash_algorithm\":\"SHA256\"}}"
-            };
+            return ComponentUpdateInfoTests.InfoFor(size, file.Hash(), new Uri(file.FullName).ToString());
         }
 
         [Fact]
