@@ -36,8 +36,8 @@ public class JmxBridge {
     public static void main(String[] args) throws Exception {
         Map<String, String> options = options(args);
         if (options.containsKey("bean")) {
-            int query = String.join(" ", args).indexOf(" -bean ");
-            System.out.print(answer(String.join(" ", args).substring(query + " -bean ".length())));
+            String line = String.join(" ", args);
+            System.out.print(answer(line.substring(line.indexOf(" -bean ") + " -bean ".length())));
             return;
         }
 

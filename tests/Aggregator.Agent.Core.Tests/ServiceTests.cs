@@ -5,6 +5,7 @@ using Aggregator.Agent.Core.Utilities;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -40,7 +41,7 @@ namespace Aggregator.Agent.Core.Tests
             Assert.False(AgentServiceUtil.ServiceExists("AgentCoreMissing"));
 
             AgentServiceUtil.StartService(name, TimeSpan.FromSeconds(10));
-            var pid = int.Parse(File.ReadAllText(Path.Combine(Table, name)).Split('\n')[2].Split('=')[1]);
+            var pid = int.Parse(File.ReadAllLines(Path.Combine(Table, name)).Single(line => line.StartsWith("ProcessId=")).Substring("ProcessId=".Length));
             var process = Process.GetProcessById(pid);
             Assert.Throws<InvalidOperationException>(() => AgentServiceUtil.StartService(name, TimeSpan.FromSeconds(1)));
 
