@@ -94,6 +94,11 @@ namespace Aggregator.Agent.Core.EventLog
         {
             //To avoid conversion issues with Enum,hardcoded the values as per event log Id's
             var levels = new List<Byte>();
+            if (Severities == null)
+            {
+                return levels;
+            }
+
             if (Severities.Contains("Critical"))
             {
                 levels.Add(1);

@@ -41,8 +41,8 @@ namespace Aggregator.Agent.Core.Installer
             parameters["agent_version"] = request.AgentVersion;
             var response = CommunicateAggregator(log, request.RequestUrls, "handshake", "POST", parameters);
             var error = response != null && response["error"] != null ? response["error"].ToString() : null;
-            var foundServer = response != null?response["found_server"].ToString():"false";
-            var serverKey = response != null ? response["server_key"].ToString() : "";
+            var foundServer = response != null && response["found_server"] != null ? response["found_server"].ToString() : "false";
+            var serverKey = response != null && response["server_key"] != null ? response["server_key"].ToString() : "";
             if (response != null && !string.IsNullOrEmpty(serverKey))
             {
                 log.Log("Connectivity to the aggregator confirmed.");

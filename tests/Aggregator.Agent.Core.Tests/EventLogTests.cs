@@ -94,6 +94,7 @@ namespace Aggregator.Agent.Core.Tests
                 Assert.Equal(2, cache.Query(Filter("{\"log_type\":\"Application\",\"log_severity\":[\"Error\"],\"timescale\":5}")));
                 Assert.Null(cache.GetCount("System", Filter("{\"log_severity\":[\"Error\"]}"), DateTime.Now));
                 Assert.Equal(0, cache.GetCount("Application", Filter("{\"log_severity\":[],\"timescale\":5}"), DateTime.Now));
+                Assert.Equal(0, cache.GetCount("Application", Filter("{\"timescale\":5}"), DateTime.Now));
             }
         }
 

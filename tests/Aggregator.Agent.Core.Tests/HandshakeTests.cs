@@ -84,6 +84,36 @@ namespace Aggregator.Agent.Core.Tests
         }
 
         [Fact]
+        public void HandshakeReplyWithoutServerFieldsIsNotFound()
+        {
+            int port = FreePort();
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            var server = new Thread(() =>
+            {
+                var context = listener.GetContext();
+                var body = Encoding.UTF8.GetBytes("{\"error\":\"maintenance\"}");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            server.Start();
+            try
+            {
+                var log = new ListLog();
+                var request = HandshakeRequest.Create(log, new[] { $"http://127.0.0.1:{port}/v2" }, "1.0.0.0");
+                var result = new HandshakeService().Handshake(log, request, new Dictionary<string, string> { { ManifestKeys.CustomerKey, "cid" } });
+                Assert.Equal("false", result["FoundServer"]);
+                Assert.Equal("", result["ServerKey"]);
+                Assert.Equal("maintenance", result["Error"]);
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
         public void ResponseTextIsReadWhenTheStatusIsExpected()
         {
             int port = FreePort();
