@@ -72,14 +72,14 @@ namespace Aggregator.Agent.Core.Installer
                 RegistryKey key = null;
                 try
                 {
-                    key = regKey.OpenSubKey("SOFTWARE").OpenSubKey(product);
+                    key = regKey.OpenSubKey(@"SOFTWARE\" + product);
                     if (key != null)
                     {
                         val = (String)key.GetValue(HomeKey);
                     }
                     else
                     {
-                        key = regKey.OpenSubKey("SOFTWARE").OpenSubKey("Wow6432Node").OpenSubKey(product);
+                        key = regKey.OpenSubKey(@"SOFTWARE\Wow6432Node\" + product);
                         if (key != null)
                         {
                             val = (String)key.GetValue(HomeKey);

@@ -91,11 +91,11 @@ namespace Aggregator.Agent.Core.Installer {
 						// send around token[][]= etc. we need to adjust this accordingly as well
 						// as this does NOT handle them at all!!!!!!!!
 						if ( !string.IsNullOrWhiteSpace( line ) && line.Contains( "=" ) && !Regex.IsMatch( line, "<.*?>" ) ) {
-							string[] elements = line.Trim().Split( "=".ToCharArray() );
+							string[] elements = line.Trim().Split( "=".ToCharArray(), 2 );
 							if ( null == attributeDict ) {
-								retVal.Add( elements[ 0 ].Trim(), elements[ 1 ].Trim() );
+								retVal[ elements[ 0 ].Trim() ] = elements[ 1 ].Trim();
 							} else {
-								attributeDict.Add( elements[ 0 ].Trim(), elements[ 1 ].Trim() );
+								attributeDict[ elements[ 0 ].Trim() ] = elements[ 1 ].Trim();
 							}
 						}
 					}

@@ -137,6 +137,7 @@ namespace Aggregator.Agent.Core.Installer {
 
 			if ( !updater.Update( cleanupDest: true ) ) {
 				updater.Restore();
+				throw new Exception( "Update service files could not be copied" );
 			}
 
 			// We've copied it to the install path, just execute the path command and return; this hangs until
@@ -252,6 +253,7 @@ namespace Aggregator.Agent.Core.Installer {
 				p.StartInfo.Arguments = command;
 
 				p.Start();
+				p.StandardOutput.ReadToEnd();
 				p.WaitForExit();
 			}
 		}

@@ -99,6 +99,13 @@ namespace Aggregator.Agent.Core.Tests
                     Assert.False(AgentServiceUtil.ServiceExists(UpdateServiceHelper.ServiceName));
                     Assert.False(Directory.Exists(UpdateServiceHelper.UpdateInstallPath));
                     Assert.False(helper.ExecuteUpdate(UpdateFor(agentPackage, agentPackage.Length)));
+
+                    // An installer that writes much output is still awaited to its end.
+                    folder.Write(Path.Combine(UpdateServiceHelper.UpdateInstallPath, "bin", "Agent.UpdateService.exe"), "#!/bin/sh\nhead -c 1000000 /dev/zero\n");
+                    Process.Start("chmod", "+x \"c:/Program Files (x86)/ZenvoToUpdater/bin/Agent.UpdateService.exe\"").WaitForExit();
+                    var uninstall = new Thread(() => helper.Uninstall()) { IsBackground = true };
+                    uninstall.Start();
+                    Assert.True(uninstall.Join(20000));
                 }
                 finally
                 {
