@@ -1,3 +1,5 @@
+using Aggregator.Agent.Core.ComponentModel;
+using Aggregator.Agent.Core.ComponentModel.Attributes;
 using Aggregator.Agent.Core.Ipc;
 using Aggregator.Agent.Core.Ipc.Client;
 using Aggregator.Agent.Core.Ipc.Messages;
@@ -8,6 +10,13 @@ using Xunit;
 
 namespace Aggregator.Agent.Core.Tests
 {
+    public class FailingCommand : IIpcCommand
+    {
+        [CacheKey]
+        public string Command => "fail";
+        public string Execute(string payload = null) => throw new InvalidOperationException(payload);
+    }
+
     public class IpcTests
     {
         internal static NamedPipeClient Connect(string pipeName)
@@ -50,6 +59,11 @@ namespace Aggregator.Agent.Core.Tests
                 {
                     Assert.Equal("call " + i, client.ExecuteCommand("echo", "call " + i).Payload);
                 }
+            }
+
+            using (var client = Connect(pipeName))
+            {
+                Assert.Equal(IpcMessage.Nack, client.ExecuteCommand("fail", "broken").Command);
             }
 
             using (var client = Connect(pipeName))

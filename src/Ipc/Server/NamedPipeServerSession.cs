@@ -14,6 +14,7 @@ namespace Aggregator.Agent.Core.Ipc.Server {
 			// Send our hello to the client to start things off
 			if ( !this.SendBasic( "HELLO" ) ) {
 				// Send failed -- this is a pretty cut and dry test...
+				this.channel.Dispose();
 				return;
 			}
 
@@ -37,8 +38,14 @@ namespace Aggregator.Agent.Core.Ipc.Server {
 					break;
 				}
 
-				// Execute the command and get the payload
-				string payload = serverCommand.Execute( command.Payload );
+				// Execute the command and get the payload; a command that throws fails like an unknown one
+				string payload;
+				try {
+					payload = serverCommand.Execute( command.Payload );
+				} catch {
+					this.SendBasic( "NACK" );
+					break;
+				}
 				Messages.IpcMessage reply = new Messages.IpcMessage( Messages.IpcMessage.Ack, payload );
 				reply.Send( this.channel );
 			} while ( true );

@@ -50,8 +50,10 @@ namespace Aggregator.Agent.Core.Ipc.Server {
 					}
 				}
 			} catch {
-				// Ignore any exception; this thread will exit and the service will stop; caller is responsible
-				// for logging record of this somewhere.
+				// This thread will exit and the service will stop; the exception goes on to the caller, who is
+				// responsible for logging record of this somewhere.
+				this.Alive = false;
+				throw;
 			}
 		}
 
