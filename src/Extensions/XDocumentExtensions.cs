@@ -30,12 +30,17 @@ namespace Aggregator.Agent.Core.Extensions
             try
             {
                 var withKey = String.Format("{0}/add[@key='{1}']", elementXmlPath, key);
-                document.XPathSelectElements(withKey).Single().Attribute("value").Value = value;
+                var element = document.XPathSelectElements(withKey).SingleOrDefault();
+                if (element == null)
+                {
+                    return AddElement(document, elementXmlPath, key, value);
+                }
+                element.SetAttributeValue("value", value);
                 return true;
             }
             catch
             {
-                return AddElement(document, elementXmlPath, key, value);
+                return false;
             }
         }
 
