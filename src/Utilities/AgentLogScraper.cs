@@ -1,10 +1,10 @@
 /*
  * Builds AgentStats by reading agent log files line by line and matching fixed phrases that mark
  * collections, syncs, failures and agent starts. Scrape sorts the matching files by name in
- * descending order and passes each one to GetCollectionAverages, which adds to a single shared
- * AgentStats. AddLogTimes then turns the first and last lines seen into timestamps. The first and
- * last lines are kept in instance fields, so a second Scrape on the same instance keeps the first
- * line from the earlier run.
+ * descending order, longer names first, and passes each one to GetCollectionAverages, which adds
+ * to a single shared AgentStats. AddLogTimes then turns the first line with a timestamp and the
+ * last line seen into timestamps. The first and last lines are kept in instance fields until
+ * AddLogTimes has used them, so each Scrape starts afresh.
  */
 using Aggregator.Agent.Core.Extensions;
 using System;
@@ -27,9 +27,9 @@ namespace Aggregator.Agent.Core.Utilities
 
             var stats = new AgentStats();
 
-            // The sort is descending by name, for example agent.log.2, then agent.log.1, then
-            // agent.log. This order decides which lines end up as first and last.
-            Array.Sort(logFiles, (f1, f2) => -f1.Name.CompareTo(f2.Name));
+            // The sort is descending by name length, then by name, for example agent.log.10, then
+            // agent.log.2, then agent.log. This order decides which lines end up as first and last.
+            Array.Sort(logFiles, (f1, f2) => f1.Name.Length != f2.Name.Length ? f2.Name.Length.CompareTo(f1.Name.Length) : -f1.Name.CompareTo(f2.Name));
             Array.ForEach(logFiles, agentFile =>
             {
                 GetCollectionAverages(agentFile, stats);
@@ -61,6 +61,8 @@ namespace Aggregator.Agent.Core.Utilities
             {
                 stats.LastLogTime = AgentLogUtilities.GetLineTime(lastLogLine);
             }
+
+            firstLogLine = lastLogLine = null;
         }
 
         private void GetCollectionAverages(FileInfo file, AgentStats stats)
@@ -75,8 +77,8 @@ namespace Aggregator.Agent.Core.Utilities
                         return;
                     }
 
-                    // Only the very first line of the first file read is kept here.
-                    if (null == firstLogLine)
+                    // Only the first line with a timestamp, from the first file read that has one, is kept here.
+                    if (null == firstLogLine && AgentLogUtilities.GetLineTime(line).HasValue)
                     {
                         firstLogLine = line;
                     }

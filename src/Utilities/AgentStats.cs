@@ -45,16 +45,24 @@ namespace Aggregator.Agent.Core.Utilities
             }
             
             Console.WriteLine(" -- Collection info --");
-            Console.WriteLine("  Avg collection time = {0}ms", Collections.Times.Average());
+            if (Collections.Times.Any())
+            {
+                Console.WriteLine("  Avg collection time = {0}ms", Collections.Times.Average());
+            }
             if (Collections.Count.Any())
             {
                 Console.WriteLine("  Avg collection count = {0:N2}", Collections.Count.Average());
             }
 
             // TimeSpan(long) treats the averaged period as ticks.
-            long avgPeriod = (long)Collections.Periods.Average();
-            var avgTimeSpan = new TimeSpan(avgPeriod);
-            Console.WriteLine("  Avg collection period = {0}", avgTimeSpan);
+            long avgPeriod;
+            TimeSpan avgTimeSpan;
+            if (Collections.Periods.Any())
+            {
+                avgPeriod = (long)Collections.Periods.Average();
+                avgTimeSpan = new TimeSpan(avgPeriod);
+                Console.WriteLine("  Avg collection period = {0}", avgTimeSpan);
+            }
             if (Collections.Failures > 0)
             {
                 Console.WriteLine("  !! {0} collections failed !!", Collections.Failures);
@@ -66,9 +74,12 @@ namespace Aggregator.Agent.Core.Utilities
                 Console.WriteLine("  Avg sync time = {0}ms", Sync.Times.Average());
             }
 
-            avgPeriod = (long)Sync.Periods.Average();
-            avgTimeSpan = new TimeSpan(avgPeriod);
-            Console.WriteLine("  Avg sync period = {0}", avgTimeSpan);
+            if (Sync.Periods.Any())
+            {
+                avgPeriod = (long)Sync.Periods.Average();
+                avgTimeSpan = new TimeSpan(avgPeriod);
+                Console.WriteLine("  Avg sync period = {0}", avgTimeSpan);
+            }
             if (Sync.Failures > 0)
             {
                 Console.WriteLine("  !! {0} sync failures reported !!", Sync.Failures);

@@ -57,7 +57,7 @@ namespace Aggregator.Agent.Core.Utilities
                 }
             }
 
-            var vindex = original.IndexOf("/v", StringComparison.Ordinal);
+            var vindex = original.IndexOf("/v", original.IndexOf("://", StringComparison.Ordinal) + 3, StringComparison.Ordinal);
 
             if (vindex == -1)
             {

@@ -114,7 +114,7 @@ namespace Aggregator.Agent.Core.Utilities
                         continue;
                     }
 
-                    if ((directoryNameExcludes.Contains (currentFile.Directory.Name)) || (fileNameExcludes.Contains (currentFile.Name)))
+                    if (IsExcluded(each.FullName.Remove(0, source.FullName.Length + 1)))
                     {
                         // this is excluded
                         continue;
@@ -140,7 +140,9 @@ namespace Aggregator.Agent.Core.Utilities
 
                             if (!OnCopy(destFile, backupFile))
                             {
+                                // without a backup the old file is not overwritten
                                 failures++;
+                                break;
                             }
                         }
                         // overwrite
@@ -175,8 +177,8 @@ namespace Aggregator.Agent.Core.Utilities
             // compose name for destination
             var destinationFilesOnly = destinationAll.Where(s => !s.Attributes.HasFlag(FileAttributes.Directory)).Select(each => each.FullName.Remove(0, destination.FullName.Length + 1));
 
-            // this is the difference. We remove file names that exist in destination but have no counterparts in source 
-            foreach (var unwanted in destinationFilesOnly.Except(sourceFilesOnly))
+            // this is the difference. We remove file names that exist in destination but have no counterparts in source (excluded ones stay)
+            foreach (var unwanted in destinationFilesOnly.Except(sourceFilesOnly).Where(each => !IsExcluded(each)))
             {
                 var toBeRemovedDestFile = Path.Combine(destination.FullName, unwanted);
 
@@ -190,6 +192,17 @@ namespace Aggregator.Agent.Core.Utilities
             }
             
             return true;
+        }
+
+        /// <summary>
+        /// Checks a file, given by its path below the source or destination root, against the excluded file names and
+        /// the excluded names of every directory it lies in
+        /// </summary>
+        bool IsExcluded (string relativePath)
+        {
+            var names = relativePath.Split(Path.DirectorySeparatorChar);
+
+            return fileNameExcludes.Contains(names.Last()) || names.Take(names.Length - 1).Any(name => directoryNameExcludes.Contains(name));
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Aggregator.Agent.Core.Utilities
 {
@@ -112,7 +113,7 @@ namespace Aggregator.Agent.Core.Utilities
             // remove units of ms
             double time;
 
-            if (Double.TryParse(line.Substring(start + 1, end - start - 3).Replace(',', '.'), out time))
+            if (Double.TryParse(line.Substring(start + 1, end - start - 3).Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out time))
             {
                 result = time;
             }

@@ -5,6 +5,7 @@ using Aggregator.Agent.Core.Ipc;
 using Aggregator.Agent.Core.Utilities;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -44,6 +45,7 @@ namespace Aggregator.Agent.Core.Tests
             Assert.Equal("https://agg.example.com:443/v2", UrlHelper.Transform("AGG.example.com:443"));
             Assert.Equal("https://agg.example.com/v3", UrlHelper.Transform("agg.example.com", "/v3"));
             Assert.Equal("http://agg.example.com/v1", UrlHelper.Transform("HTTP://agg.example.com/v1"));
+            Assert.Equal("http://vhost.example.com:8080/v2", UrlHelper.Transform("vhost.example.com:8080"));
             var randomized = UrlHelper.Randomize(new[] { "a.example.com", "b.example.com:80" });
             Assert.Equal(new[] { "http://b.example.com:80/v2", "https://a.example.com/v2" }, randomized.OrderBy(u => u).ToArray());
         }
@@ -59,13 +61,16 @@ namespace Aggregator.Agent.Core.Tests
                 folder.Write("dest/bin/app.dll", "old app");
                 folder.Write("dest/bin/same.txt", "same");
                 folder.Write("dest/bin/stale.txt", "stale");
+                folder.Write("dest/bin/local.config", "local");
+                folder.Write("dest/skip/kept.txt", "local");
                 Directory.CreateDirectory(Path.Combine(folder.Path, "backup"));
                 var update = new VersionUpdate(new VersionUpdateOptions
                 {
                     SourceDirectory = Path.Combine(folder.Path, "src"),
                     DestinationDirectory = Path.Combine(folder.Path, "dest"),
                     BackupDirectory = Path.Combine(folder.Path, "backup"),
-                    DirectoryNameExcludes = new[] { "skip" }
+                    DirectoryNameExcludes = new[] { "skip" },
+                    FileNameExcludes = new[] { "local.config" }
                 });
 
                 Assert.True(update.Update());
@@ -73,10 +78,17 @@ namespace Aggregator.Agent.Core.Tests
                 Assert.Equal("new app", File.ReadAllText(Path.Combine(dest, "bin/app.dll")));
                 Assert.False(File.Exists(Path.Combine(dest, "bin/stale.txt")));
                 Assert.False(File.Exists(Path.Combine(dest, "skip/ignored.txt")));
+                Assert.True(File.Exists(Path.Combine(dest, "skip/kept.txt")));
+                Assert.True(File.Exists(Path.Combine(dest, "bin/local.config")));
                 Assert.Equal("old app", File.ReadAllText(Path.Combine(folder.Path, "backup/bin/app.dll")));
                 Assert.False(File.Exists(Path.Combine(folder.Path, "backup/bin/same.txt")));
 
                 Assert.True(update.Restore());
+                Assert.Equal("old app", File.ReadAllText(Path.Combine(dest, "bin/app.dll")));
+
+                // A backup that cannot be written leaves the old file in place.
+                folder.Write("blocked/bin", "a file where the backup wants a folder");
+                Assert.False(new VersionUpdate(new VersionUpdateOptions { SourceDirectory = Path.Combine(folder.Path, "src"), DestinationDirectory = dest, BackupDirectory = Path.Combine(folder.Path, "blocked") }).Update());
                 Assert.Equal("old app", File.ReadAllText(Path.Combine(dest, "bin/app.dll")));
 
                 folder.Write("dest/bin/extra.txt", "kept");
@@ -177,9 +189,27 @@ namespace Aggregator.Agent.Core.Tests
                     Assert.Contains("Avg sync period = 00:01:45", output.ToString());
                 }
 
-                var single = new AgentLogScraper().Scrape(new FileInfo(Path.Combine(folder.Path, "agent.log")));
-                Assert.Equal(new DateTime(2026, 12, 1, 10, 1, 1), single.FirstLogTime);
-                Assert.Equal(0, single.Restarts);
+                // Elapsed times read the same under a culture whose decimal separator is a comma.
+                var culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    var single = new AgentLogScraper().Scrape(new FileInfo(Path.Combine(folder.Path, "agent.log")));
+                    Assert.Equal(new DateTime(2026, 12, 1, 10, 1, 1), single.FirstLogTime);
+                    Assert.Equal(0, single.Restarts);
+                    Assert.Equal(new[] { 300.0 }, single.Collections.Times);
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
+
+                // A log that opens with an untimed line and holds no collections or syncs.
+                using (var stats = new AgentLogScraper().Scrape(new FileInfo(folder.Write("plain.log", "   at Agent.Main()\n[2026-12-01 11:00:00,000],x,Start Branenor agent\n"))))
+                {
+                    Assert.Equal(new DateTime(2026, 12, 1, 11, 0, 0), stats.FirstLogTime);
+                    stats.Dump();
+                }
             }
         }
 
