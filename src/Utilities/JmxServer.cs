@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net.Sockets;
 using System.IO;
 using System.Text;
@@ -88,6 +89,8 @@ namespace Aggregator.Agent.Core.Utilities
 
             Stop(false);
             socketSemaphore.Close();
+            disposed = true;
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -138,7 +141,7 @@ namespace Aggregator.Agent.Core.Utilities
 
             float result;
 
-            if (float.TryParse(resultString, out result))
+            if (float.TryParse(resultString, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
             {
                 return result;
             }
@@ -234,6 +237,11 @@ namespace Aggregator.Agent.Core.Utilities
                 }
                 catch
                 {
+                    // The server could not be told to quit: end it, so it is not left running.
+                    try { jvmProcess.Kill(); }  catch {}
+                    Running = false;
+                    jvmProcess.Dispose();
+                    jvmProcess = null;
                     return false;
                 }
             }
@@ -336,13 +344,16 @@ namespace Aggregator.Agent.Core.Utilities
                 };
 
                 p.Start();
+                // Both pipes are read while the JVM runs, so that it never blocks on a full one.
+                p.BeginErrorReadLine();
+                var output = p.StandardOutput.ReadToEndAsync();
 
                 if (!p.WaitForExit(configuration.ProcessWaitTimeout))
                 {
                     p.Kill();
                 }
 
-                return p.StandardOutput.ReadToEnd();
+                return output.Result;
             }
         }
     }

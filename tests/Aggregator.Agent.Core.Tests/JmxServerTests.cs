@@ -1,7 +1,11 @@
 using Aggregator.Agent.Core.Utilities;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -59,11 +63,74 @@ namespace Aggregator.Agent.Core.Tests
             }
         }
 
+        private static Dictionary<string, string> Settings(int serverPort)
+        {
+            return new Dictionary<string, string> { { "host", "h" }, { "port", "1" }, { "username", "u" }, { "password", "p" }, { "serverPort", serverPort.ToString() } };
+        }
+
+        [Fact]
+        public void StopEndsAServerThatCannotBeReached()
+        {
+            using (var folder = new TestFolder())
+            {
+                // A java.exe that passes the constructor's check, then idles without listening.
+                var java = folder.Write("java.exe", "#!/bin/sh\n[ $# -eq 0 ] && exit 0\necho $$ > \"$0.pid\"\nexec sleep 60\n");
+                Process.Start("chmod", "+x " + java).WaitForExit();
+                var settings = Settings(HandshakeTests.FreePort());
+                settings["jvm_path"] = folder.Path;
+                var server = new JmxServer(JmxConfiguration.FromJmxConfig(settings));
+                Assert.True(server.Start());
+                string pid = "";
+                for (int i = 0; i < 100 && pid.Length == 0; i++)
+                {
+                    Thread.Sleep(50);
+                    pid = File.Exists(java + ".pid") ? File.ReadAllText(java + ".pid").Trim() : "";
+                }
+
+                Assert.False(server.Stop());
+                Assert.False(server.Running);
+                for (int i = 0; i < 100 && Directory.Exists("/proc/" + pid); i++)
+                {
+                    Thread.Sleep(50);
+                }
+                Assert.False(Directory.Exists("/proc/" + pid));
+            }
+        }
+
+        [Fact]
+        public void BeanValuesParseTheSameUnderAnyCulture()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var bridge = new Thread(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    stream.Read(new byte[1024], 0, 1024);
+                    var answer = Encoding.ASCII.GetBytes("ACK:1.5");
+                    stream.Write(answer, 0, answer.Length);
+                }
+            });
+            bridge.Start();
+            var config = JmxConfiguration.FromJmxConfig(Settings(((IPEndPoint)listener.LocalEndpoint).Port));
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(1.5f, new JmxServer(config).GetBeanValue("java.lang:type=Memory::Load", config.Configs["h:1"]));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                listener.Stop();
+            }
+        }
+
         [Fact]
         public void BridgeWithoutJavaCannotRun()
         {
-            var settings = new Dictionary<string, string> { { "host", "h" }, { "port", "1" }, { "username", "u" }, { "password", "p" }, { "serverPort", HandshakeTests.FreePort().ToString() } };
-            var server = new JmxServer(JmxConfiguration.FromJmxConfig(settings));
+            var server = new JmxServer(JmxConfiguration.FromJmxConfig(Settings(HandshakeTests.FreePort())));
             Assert.False(server.CanRun);
             Assert.False(server.Start());
             Assert.False(server.IsAlive());
