@@ -63,6 +63,7 @@ namespace Aggregator.Agent.Core.Utilities
                             process.Kill();
                         }
                     }
+                    process.Dispose();
                 }
             }
         }
