@@ -55,12 +55,10 @@ namespace Aggregator.Agent.Core.Utilities
             }
 
             // TimeSpan(long) treats the averaged period as ticks.
-            long avgPeriod;
-            TimeSpan avgTimeSpan;
             if (Collections.Periods.Any())
             {
-                avgPeriod = (long)Collections.Periods.Average();
-                avgTimeSpan = new TimeSpan(avgPeriod);
+                long avgPeriod = (long)Collections.Periods.Average();
+                var avgTimeSpan = new TimeSpan(avgPeriod);
                 Console.WriteLine("  Avg collection period = {0}", avgTimeSpan);
             }
             if (Collections.Failures > 0)
@@ -76,8 +74,8 @@ namespace Aggregator.Agent.Core.Utilities
 
             if (Sync.Periods.Any())
             {
-                avgPeriod = (long)Sync.Periods.Average();
-                avgTimeSpan = new TimeSpan(avgPeriod);
+                long avgPeriod = (long)Sync.Periods.Average();
+                var avgTimeSpan = new TimeSpan(avgPeriod);
                 Console.WriteLine("  Avg sync period = {0}", avgTimeSpan);
             }
             if (Sync.Failures > 0)

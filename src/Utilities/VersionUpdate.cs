@@ -114,13 +114,14 @@ namespace Aggregator.Agent.Core.Utilities
                         continue;
                     }
 
-                    if (IsExcluded(each.FullName.Remove(0, source.FullName.Length + 1)))
+                    var sourceFile = each.FullName.Remove(0, source.FullName.Length + 1);
+
+                    if (IsExcluded(sourceFile))
                     {
                         // this is excluded
                         continue;
                     }
 
-                    var sourceFile = each.FullName.Remove(0, source.FullName.Length + 1);
                     var destFile = Path.Combine(destination.FullName, sourceFile);
 
                     if (!File.Exists(destFile))
