@@ -39,6 +39,27 @@ namespace Aggregator.Agent.Core.Tests
             throw new TimeoutException("nothing listens on " + port);
         }
 
+        /// <summary>
+        /// Answers the given number of requests on 127.0.0.1:port, each with the text made from it, on a thread of its own.
+        /// </summary>
+        private static Thread Serve(HttpListener listener, int port, int requests, Func<HttpListenerRequest, string> answer)
+        {
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            var server = new Thread(() =>
+            {
+                for (int i = 0; i < requests; i++)
+                {
+                    var context = listener.GetContext();
+                    var body = Encoding.UTF8.GetBytes(answer(context.Request));
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            server.Start();
+            return server;
+        }
+
         [Fact]
         public void HandshakeThroughTheAggregatorStandIn()
         {
@@ -88,16 +109,7 @@ namespace Aggregator.Agent.Core.Tests
         {
             int port = FreePort();
             var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            var server = new Thread(() =>
-            {
-                var context = listener.GetContext();
-                var body = Encoding.UTF8.GetBytes("{\"error\":\"maintenance\"}");
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            });
-            server.Start();
+            Serve(listener, port, 1, request => "{\"error\":\"maintenance\"}");
             try
             {
                 var log = new ListLog();
@@ -118,19 +130,7 @@ namespace Aggregator.Agent.Core.Tests
         {
             int port = FreePort();
             var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            var server = new Thread(() =>
-            {
-                for (int i = 0; i < 2; i++)
-                {
-                    var context = listener.GetContext();
-                    var body = Encoding.UTF8.GetBytes("hello " + context.Request.Url.AbsolutePath);
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
-            });
-            server.Start();
+            var server = Serve(listener, port, 2, request => "hello " + request.Url.AbsolutePath);
             try
             {
                 Assert.Equal("hello /a", ((HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{port}/a")).GetStringResponse());
