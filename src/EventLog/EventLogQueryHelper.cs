@@ -28,10 +28,10 @@ namespace Aggregator.Agent.Core.EventLog
             startUtc = startUtc.ToUniversalTime();
 
             var logs     = new List<string>() { "Application" };
-            var levels   = new List<string>() { "1033" };
-            var eventIds = new List<string>() { "4" };
+            var eventIds = new List<string>() { "1033" };
+            var levels   = new List<string>() { "4" };
 
-            return this.ExecuteQueries(startUtc, logs, "MsiInstaller", eventIds, levels);
+            return this.ExecuteQueries(startUtc, logs, "MsiInstaller", levels, eventIds);
         }
 
         public List<EventRecord> GetRecordsFrom(DateTime startUtc, string log) {
@@ -187,12 +187,12 @@ namespace Aggregator.Agent.Core.EventLog
 
             using (var eventLogKey = Registry.LocalMachine.OpenSubKey(key)) {
                 if (eventLogKey != null && eventLogKey.SubKeyCount > 0) {
-                    var ea = eventLogKey.GetSubKeyNames();
+                    var sourceNames = eventLogKey.GetSubKeyNames();
 
                     // It's possible that our installation wasn't fully completed so we have to
                     // take precautions.
-                    if (ea != null && ea.Length > 0) {
-                        names.AddRange(ea);
+                    if (sourceNames != null && sourceNames.Length > 0) {
+                        names.AddRange(sourceNames);
                     }
                 }
             }

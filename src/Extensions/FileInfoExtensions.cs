@@ -91,17 +91,17 @@ namespace Aggregator.Agent.Core.Extensions
             {
                 throw new ArgumentNullException("target");
             }
-            var source = HashToArray(fileInfo, FileInfoExtensions.DefaultHashAlgorithm);
-            if (source == null)
+            var sourceHash = HashToArray(fileInfo, FileInfoExtensions.DefaultHashAlgorithm);
+            if (sourceHash == null)
             {
                 return false;
             }
-            var tg = HashToArray(target, FileInfoExtensions.DefaultHashAlgorithm);
-            if (tg == null)
+            var targetHash = HashToArray(target, FileInfoExtensions.DefaultHashAlgorithm);
+            if (targetHash == null)
             {
                 return false;
             }
-            return source.SequenceEqual(tg);
+            return sourceHash.SequenceEqual(targetHash);
         }
 
         public static String Hash(this FileInfo file, string hashAlgorithm = DefaultHashAlgorithm)

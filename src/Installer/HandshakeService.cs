@@ -61,10 +61,10 @@ namespace Aggregator.Agent.Core.Installer
         private JObject CommunicateAggregator(AbstractInstallLog log, IEnumerable<string> urls, string resource, string method,
             Dictionary<string, object> parameters = null)
         {
-            var reqInfRequest = new BasicAggregatorService(new BasicAggregatorConfig(){AggregatorUrls=urls,ValidateCerts=true});
+            var aggregatorService = new BasicAggregatorService(new BasicAggregatorConfig(){AggregatorUrls=urls,ValidateCerts=true});
             var errorSink = new ErrorSink();
             errorSink.Log = log;
-            var response = reqInfRequest.Post(new AggregatorRequest(errorSink){Endpoint=resource,Timeout=10000}, JsonConvert.SerializeObject(parameters));
+            var response = aggregatorService.Post(new AggregatorRequest(errorSink){Endpoint=resource,Timeout=10000}, JsonConvert.SerializeObject(parameters));
             if (response.Ok == false) {
                 log.Log("Unable to verify connectivity to the aggregator. Please confirm the Local System user can access {0}."
                     + "The agent installation will continue", String.Join(",",urls));

@@ -277,12 +277,12 @@ namespace Aggregator.Agent.Core.Installer {
 				throw new ArgumentNullException( serviceName );
 			}
 			string escapedName = serviceName.Replace( "\\", "\\\\" ).Replace( "'", "\\'" );
-			string Query = string.Format( "select Name, PathName, Status from Win32_Service where Name = '{0}' ", escapedName );
+			string queryString = string.Format( "select Name, PathName, Status from Win32_Service where Name = '{0}' ", escapedName );
 			const string scope = @"root\cimv2";
 
 			ManagementScope theScope = new ManagementScope( string.Format( @"\\{0}\{1}", "localhost", scope ) );
-			using ( ManagementObjectSearcher query = new ManagementObjectSearcher( theScope, new ObjectQuery( Query ) ) ) {
-				using ( ManagementObjectCollection result = query.Get() ) {
+			using ( ManagementObjectSearcher searcher = new ManagementObjectSearcher( theScope, new ObjectQuery( queryString ) ) ) {
+				using ( ManagementObjectCollection result = searcher.Get() ) {
 					foreach ( ManagementObject service in result ) {
 						// The image path's value can have arguments following the binary; so lets be smart about this.  We know it
 						// has a .exe inside the payload

@@ -69,10 +69,10 @@ namespace Aggregator.Agent.Core.Utilities
         /// <summary>
         /// Finds fields and properties with CacheKeyAttribute, creates instance of the type, retrieves value of the cached key and adds the object to te cache. 
         /// </summary>
-        /// <param name="ct"></param>
-        void FindAndAddCommands(Type ct)
+        /// <param name="type"></param>
+        void FindAndAddCommands(Type type)
         {
-            var cachePropertyName = FindCacheKey(ct);
+            var cachePropertyName = FindCacheKey(type);
 
             if (cachePropertyName == null)
             {
@@ -83,14 +83,14 @@ namespace Aggregator.Agent.Core.Utilities
 
             try
             {
-                item = (T) Activator.CreateInstance (ct);
+                item = (T) Activator.CreateInstance (type);
             }
             catch
             {
                 return;
             }
 
-            var propertyValue = ct.GetProperty(cachePropertyName).GetValue(item, null) as string;
+            var propertyValue = type.GetProperty(cachePropertyName).GetValue(item, null) as string;
 
             if (propertyValue == null)
             {
@@ -112,13 +112,13 @@ namespace Aggregator.Agent.Core.Utilities
         /// <returns></returns>
         string FindCacheKey(Type type)
         {
-            var cachedKeyFields = from each in type.GetProperties() let attrs = each.GetCustomAttributes(typeof (CacheKeyAttribute), false) where attrs.FirstOrDefault() != null select each;
+            var cacheKeyProperties = from each in type.GetProperties() let attrs = each.GetCustomAttributes(typeof (CacheKeyAttribute), false) where attrs.FirstOrDefault() != null select each;
 
-            var cacheKeyName = cachedKeyFields.FirstOrDefault();
+            var cacheKeyProperty = cacheKeyProperties.FirstOrDefault();
 
-            if (cacheKeyName != null)
+            if (cacheKeyProperty != null)
             {
-                return cacheKeyName.Name;
+                return cacheKeyProperty.Name;
             }
 
             return null;

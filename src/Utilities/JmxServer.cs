@@ -302,9 +302,9 @@ namespace Aggregator.Agent.Core.Utilities
                 {
                     var ns = tcpClient.GetStream();
                     ns.ReadTimeout = configuration.SocketTimeout;
-                    var info = Encoding.ASCII.GetBytes(command);
+                    var commandBytes = Encoding.ASCII.GetBytes(command);
 
-                    ns.Write(info, 0, info.Length);
+                    ns.Write(commandBytes, 0, commandBytes.Length);
 
                     int readMessageLength = ns.Read(readBytes, 0, readBytes.Length);
 

@@ -21,9 +21,9 @@ namespace Aggregator.Agent.Core.Utilities
         /// <returns></returns>
         public static string [] Randomize (string [] urls, string version="/v2")
         {
-            var randomUri = new Random();
+            var random = new Random();
 
-            return urls.Select(s => Transform(s, version)).OrderBy(u => randomUri.Next()).ToArray();
+            return urls.Select(s => Transform(s, version)).OrderBy(u => random.Next()).ToArray();
         }
         /// <summary>
         /// Transforms url value provided by the deployer of the agent to a complete url with appropriately selected version

@@ -167,9 +167,9 @@ namespace Aggregator.Agent.Core.Utilities
             {
                 using (var data = new WinTrustData(source))
                 {
-                    var output = new Guid(WINTRUST_ACTION_GENERIC_VERIFY_V2);
+                    var action = new Guid(WINTRUST_ACTION_GENERIC_VERIFY_V2);
 
-                    return WinVerifyTrust(INVALID_HANDLE_VALUE, output, data);
+                    return WinVerifyTrust(INVALID_HANDLE_VALUE, action, data);
                 }
             }
         }

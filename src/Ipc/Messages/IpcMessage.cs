@@ -70,40 +70,40 @@ namespace Aggregator.Agent.Core.Ipc.Messages {
 		/// <returns>Constructed message on success, instance with ChannelError set on fail.</returns>
 		public static IpcMessage Read( BasePipeChannel channel ) {
 			// Read the whole message; it starts with the ticks field (64 bits)
-			byte[] timestampBytes = channel.Read();
-			if ( null == timestampBytes || timestampBytes.Length < LongSize + IntSize ) {
+			byte[] messageBytes = channel.Read();
+			if ( null == messageBytes || messageBytes.Length < LongSize + IntSize ) {
 				return new IpcMessage( string.Empty, string.Empty ) { ChannelError = true };
 			}
 
 			// Setup an offset var for reading
 			int offset = 0;
-			DateTime reply = System.DateTime.FromBinary( BitConverter.ToInt64( timestampBytes, offset ) );
+			DateTime timestamp = System.DateTime.FromBinary( BitConverter.ToInt64( messageBytes, offset ) );
 			offset += LongSize;
 
 			// Read the message length
-			int msgLength = BitConverter.ToInt32( timestampBytes, offset );
+			int msgLength = BitConverter.ToInt32( messageBytes, offset );
 			offset += IntSize;
 
-			if ( msgLength < 0 || msgLength > timestampBytes.Length - offset - IntSize ) {
+			if ( msgLength < 0 || msgLength > messageBytes.Length - offset - IntSize ) {
 				return new IpcMessage( string.Empty, string.Empty ) { ChannelError = true };
 			}
 
-			string msg = System.Text.Encoding.ASCII.GetString( timestampBytes, offset, msgLength );
+			string msg = System.Text.Encoding.ASCII.GetString( messageBytes, offset, msgLength );
 			offset += msgLength;
 
 			// Get the payload if present; parse out size again and read the bytes -- convert
 			// to ascii string and return.
-			int payloadLength = BitConverter.ToInt32( timestampBytes, offset );
+			int payloadLength = BitConverter.ToInt32( messageBytes, offset );
 			offset += IntSize;
 
-			if ( payloadLength > timestampBytes.Length - offset ) {
+			if ( payloadLength > messageBytes.Length - offset ) {
 				return new IpcMessage( string.Empty, string.Empty ) { ChannelError = true };
 			}
 
-			string payload = payloadLength > 0 ? System.Text.Encoding.ASCII.GetString( timestampBytes, offset, payloadLength ) : null;
+			string payload = payloadLength > 0 ? System.Text.Encoding.ASCII.GetString( messageBytes, offset, payloadLength ) : null;
 
 			// Build and return message now
-			return new IpcMessage( reply, msg, payload );
+			return new IpcMessage( timestamp, msg, payload );
 		}
 
 		/// <summary>
