@@ -102,8 +102,7 @@ namespace Aggregator.Agent.Core
                         // value here.
                         double elapsedTime = (DateTime.UtcNow - StateChangedAt.Value).TotalSeconds;
 
-                        double? setThreshold = (double?)Schedule.AlertDuration;
-                        if (elapsedTime >= setThreshold)
+                        if (elapsedTime >= Schedule.AlertDuration)
                         {
                             CurrentState = StateType.Alert;
                             StateChangedAt = DateTime.UtcNow;

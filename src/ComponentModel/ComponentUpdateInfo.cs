@@ -46,8 +46,7 @@ namespace Aggregator.Agent.Core.ComponentModel
         /// </summary>
         public string ExtractRoot {
             get {
-                string result = (this.Metadata.ContainsKey("extract_root")) ? this.Metadata["extract_root"] as string : null;
-                return result;
+                return this.Metadata.ContainsKey("extract_root") ? this.Metadata["extract_root"] as string : null;
             }
         }
 
@@ -90,24 +89,22 @@ namespace Aggregator.Agent.Core.ComponentModel
                 throw new Exception($"Missing key '{optionName}'");
             }
 
-            T result = (T)Convert.ChangeType(metadata[optionName], typeof(T));
-            return result;
+            return (T)Convert.ChangeType(metadata[optionName], typeof(T));
         }
 
         public override string ToString() {
             // Every required metadata property is read here, so ToString throws when any of those
             // keys is missing.
-            StringBuilder after = new StringBuilder();
-            StringBuilder before = new StringBuilder();
+            StringBuilder builder = new StringBuilder();
 
-            before.AppendFormat("## Component Update Info ##{0}", Environment.NewLine);
-            before.AppendFormat(" URL                  -> {0}{1}", DownloadUrl, Environment.NewLine);
-            before.AppendFormat(" HASH                 -> {0}{1}", Hash, Environment.NewLine);
-            before.AppendFormat(" Size                 -> {0}{1}", RawSize, Environment.NewLine);
-            before.AppendFormat(" Algorithm            -> {0}{1}", HashAlgorithm, Environment.NewLine);
-            before.AppendFormat(" Version              -> {0}{1}", Version, Environment.NewLine);
+            builder.AppendFormat("## Component Update Info ##{0}", Environment.NewLine);
+            builder.AppendFormat(" URL                  -> {0}{1}", DownloadUrl, Environment.NewLine);
+            builder.AppendFormat(" HASH                 -> {0}{1}", Hash, Environment.NewLine);
+            builder.AppendFormat(" Size                 -> {0}{1}", RawSize, Environment.NewLine);
+            builder.AppendFormat(" Algorithm            -> {0}{1}", HashAlgorithm, Environment.NewLine);
+            builder.AppendFormat(" Version              -> {0}{1}", Version, Environment.NewLine);
 
-            return before.ToString();
+            return builder.ToString();
         }
 
         public ComponentInfoCompareResult Check(string fileName) {

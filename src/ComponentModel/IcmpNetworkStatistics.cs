@@ -92,8 +92,7 @@ namespace Aggregator.Agent.Core.ComponentModel
                 var numerator = pairWiseSamples.Sum();
                 var denominator = pairWiseSamples.Count;
 
-                float result = (float)numerator / denominator;
-                return result;
+                return numerator / denominator;
             }
         }
 

@@ -76,8 +76,7 @@ namespace Aggregator.Agent.Core.EventLog
 
                 // Dispose her properly.
                 records.ForEach(each => each.Dispose());
-                records.Clear()
-                    ;
+                records.Clear();
             }
 
             // Clean out our references.

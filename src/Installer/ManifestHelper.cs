@@ -55,7 +55,7 @@ namespace Aggregator.Agent.Core.Installer
         private static string GetBackupFile(string installPath, string manifestFileName, bool createDirectory = false)
         {
             var manifestPath = Path.Combine(installPath, ManifestBackupDirectory);
-            if (!Directory.Exists(manifestPath) & createDirectory)
+            if (!Directory.Exists(manifestPath) && createDirectory)
             {
                 Directory.CreateDirectory(manifestPath);
             }

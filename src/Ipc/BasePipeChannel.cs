@@ -167,7 +167,7 @@ namespace Aggregator.Agent.Core.Ipc {
 				bool retVal;
 				do {
 					int bytesRead = 0;
-					int toRead = (int)Math.Min( (long)buffer.Length, count - received.Length );
+					int toRead = (int)Math.Min( buffer.Length, count - received.Length );
 
 					// Use the native win32 function instead of a stream
 					retVal = Win32.ReadFile( PipeHandle, buffer, toRead, out bytesRead, IntPtr.Zero );
@@ -237,7 +237,6 @@ namespace Aggregator.Agent.Core.Ipc {
 			bool retVal = Win32.WriteFile( PipeHandle, buffer, buffer.Length, out bytesWritten, IntPtr.Zero );
 
 			if ( !retVal ) {
-				int lastError = Marshal.GetLastWin32Error();
 				return false;
 			}
 

@@ -47,15 +47,15 @@ namespace Aggregator.Agent.Core.Utilities
 
             try
             {
-                if ((!String.IsNullOrEmpty(config.JavaPath)))
+                if (!String.IsNullOrEmpty(config.JavaPath))
                 {
-                    javaExe = Path.Combine((config.JavaPath.Replace('/', Path.DirectorySeparatorChar)), "java.exe");
+                    javaExe = Path.Combine(config.JavaPath.Replace('/', Path.DirectorySeparatorChar), "java.exe");
                 }
                 else
                 {
                     javaExe = Environment.GetEnvironmentVariable("PATH")
                         .Split(';')
-                        .Select(p => Path.Combine((p.Trim().Replace("\\\\", "\\")), "java.exe"))
+                        .Select(p => Path.Combine(p.Trim().Replace("\\\\", "\\"), "java.exe"))
                         .Where(j => File.Exists(j))
                         .FirstOrDefault();
                 }

@@ -10,7 +10,7 @@ namespace Aggregator.Agent.Core.Utilities
     {
         public static void ExecuteCommand(string command)
         {
-            System.Diagnostics.Process.Start(new ProcessStartInfo("cmd", $"/c {command}"))?.Dispose();
+            Process.Start(new ProcessStartInfo("cmd", $"/c {command}"))?.Dispose();
         }
     }
 }

@@ -83,9 +83,8 @@ namespace Aggregator.Agent.Core.Utilities
                     ProvFlags |= WinTrustDataProvFlags.DisableMD2andMD4;
                 }
 
-                var wtfiData = _fileInfo;
                 FileInfoPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(WinTrustFileInfo)));
-                Marshal.StructureToPtr(wtfiData, FileInfoPtr, false);
+                Marshal.StructureToPtr(_fileInfo, FileInfoPtr, false);
             }
 
         }

@@ -61,7 +61,7 @@ namespace Aggregator.Agent.Core.Ipc.Server {
 		/// </summary>
 		/// <returns>Always true</returns>
 		protected override bool OnDisconnect() {
-			Aggregator.Agent.Core.Ipc.Win32.FlushFileBuffers( this.PipeHandle );
+			Win32.FlushFileBuffers( this.PipeHandle );
 			ServerPipeChannel.DisconnectNamedPipe( this.PipeHandle );
 
 			this.PipeHandle.Close();
