@@ -12,7 +12,7 @@ namespace Aggregator.Agent.Core.Ipc.Server {
 
 		internal void ComLoop( IpcCommandFactory factory ) {
 			// Send our hello to the client to start things off
-			if ( !this.SendBasic( "HELLO" ) ) {
+			if ( !this.SendBasic( Messages.IpcMessage.Hello ) ) {
 				// Send failed -- this is a pretty cut and dry test...
 				this.channel.Dispose();
 				return;
@@ -32,7 +32,7 @@ namespace Aggregator.Agent.Core.Ipc.Server {
 				IIpcCommand serverCommand = factory.GetItem( command.Command );
 				if ( null == serverCommand ) {
 					// Failure?
-					this.SendBasic( "NACK" );
+					this.SendBasic( Messages.IpcMessage.Nack );
 
 					// Time to go away
 					break;
@@ -43,7 +43,7 @@ namespace Aggregator.Agent.Core.Ipc.Server {
 				try {
 					payload = serverCommand.Execute( command.Payload );
 				} catch {
-					this.SendBasic( "NACK" );
+					this.SendBasic( Messages.IpcMessage.Nack );
 					break;
 				}
 				Messages.IpcMessage reply = new Messages.IpcMessage( Messages.IpcMessage.Ack, payload );
